@@ -1,4 +1,4 @@
-using System.Diagnostics.Contracts;
+using System.LanguageFeatures;
 using System.Globalization;
 using FendaVia.Em2s.Execution;
 using FendaVia.Em2s.IO;
@@ -454,7 +454,7 @@ internal sealed class TextFileLineParser : IFileDataConnectorParser
 
         public TimeSourceValues(DateTime time, IDictionary<TextFileDataConnectorSourceBase, double?> values)
         {
-            Contract.Requires<ArgumentException>(time.Kind == DateTimeKind.Unspecified);
+            ContractReboot.Requires<ArgumentException>(time.Kind == DateTimeKind.Unspecified);
             ValidationHelper.HasNoMillisecond(time, nameof(time));
             ValidationHelper.IsNotNull(values, nameof(values));
 

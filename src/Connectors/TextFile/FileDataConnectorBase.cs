@@ -3,7 +3,7 @@ namespace FendaVia.Em2s.Connectors.TextFile
     using System;
     using System.Collections.Generic;
     using System.ComponentModel.DataAnnotations;
-    using System.Diagnostics.Contracts;
+    using System.LanguageFeatures;
     using System.IO;
     using System.Linq;
     using System.Runtime.Serialization;
@@ -184,7 +184,7 @@ namespace FendaVia.Em2s.Connectors.TextFile
             ValidationHelper.IsUtcDateTime(end, "end");
             ValidationHelper.HasNoMillisecond(start, "start");
             ValidationHelper.HasNoMillisecond(end, "end");
-            Contract.Requires<ArgumentOutOfRangeException>(start <= end);
+            ContractReboot.Requires<ArgumentOutOfRangeException>(start <= end);
             ValidationHelper.IsNotNull(parser, "parser");
             return ObsoleteGetFilesOverridden;
         }

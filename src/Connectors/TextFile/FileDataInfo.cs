@@ -1,7 +1,7 @@
 namespace FendaVia.Em2s.Connectors.TextFile
 {
     using System;
-    using System.Diagnostics.Contracts;
+    using System.LanguageFeatures;
 
     /// <summary>
     /// The information contained in a file.
@@ -18,11 +18,11 @@ namespace FendaVia.Em2s.Connectors.TextFile
         /// <param name="lastDataSampleTime">Last data sample time.</param>
         public FileDataInfo(DateTime firstDataSampleTime, DateTime lastDataSampleTime)
         {
-            Contract.Requires<ArgumentException>(firstDataSampleTime.Kind == DateTimeKind.Unspecified);
-            Contract.Requires<ArgumentException>(lastDataSampleTime.Kind == DateTimeKind.Unspecified);
+            ContractReboot.Requires<ArgumentException>(firstDataSampleTime.Kind == DateTimeKind.Unspecified);
+            ContractReboot.Requires<ArgumentException>(lastDataSampleTime.Kind == DateTimeKind.Unspecified);
             ValidationHelper.HasNoMillisecond(firstDataSampleTime, "firstDataSampleTime");
             ValidationHelper.HasNoMillisecond(lastDataSampleTime, "lastDataSampleTime");
-            Contract.Requires<ArgumentOutOfRangeException>(firstDataSampleTime <= lastDataSampleTime);
+            ContractReboot.Requires<ArgumentOutOfRangeException>(firstDataSampleTime <= lastDataSampleTime);
 
             this.firstDataSampleTime = firstDataSampleTime;
             this.lastDataSampleTime = lastDataSampleTime;
