@@ -173,7 +173,8 @@ namespace FendaVia.Em2s.Connectors.TextFile {
             DateTime? time = ParseTime(fields);
             if (time == null) {
                 context.ReportWarning(
-                    StringHelper.FormatCurrentCulture(TextFileResources.InvalidTimeValue, lineNumber, connector.DateTimeFormat, connector.DateTimeColumnNumber - 1,
+                    StringHelper.FormatCurrentCulture(TextFileResources.InvalidTimeValue, lineNumber, fields.ElementAtOrDefault(connector.DateTimeColumnNumber - 1),
+                        connector.DateTimeFormat, connector.DateTimeColumnNumber - 1,
                         fileName));
                 return null;
             }

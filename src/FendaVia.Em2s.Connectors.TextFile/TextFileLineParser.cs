@@ -284,6 +284,7 @@ internal sealed class TextFileLineParser : IFileDataConnectorParser
                 {
                     headers = line.Split(fieldSeparator, StringSplitOptions.None);
                     line = stream.ReadLine();
+                    lineNumber++;
                 }
             }
 
@@ -400,6 +401,7 @@ internal sealed class TextFileLineParser : IFileDataConnectorParser
                 StringHelper.FormatCurrentCulture(
                     TextFileResources.InvalidTimeValue,
                     lineNumber,
+                    fields.ElementAtOrDefault(connector.DateTimeColumnNumber - 1),
                     connector.DateTimeFormat,
                     connector.DateTimeColumnNumber - 1,
                     fileName));

@@ -83,17 +83,18 @@ namespace FendaVia.Em2s.Connectors.TextFile
                 return;
             }
 
+            var textConnector = this.dataConnector as TextFileDataConnector;
             var startDateTimeUtc = this.ConvertTimeToUtc(dataInfo.FirstDataSampleTime);
             if (!startDateTimeUtc.HasValue)
             {
-                this.context.ReportWarning(TextFileResources.InvalidDateTimeInFile, DateTimeHelper.ToStringIso8601Format(dataInfo.FirstDataSampleTime), file.Name);
+                this.context.ReportWarning(TextFileResources.InvalidDateTimeInFile, DateTimeHelper.ToStringIso8601Format(dataInfo.FirstDataSampleTime), textConnector?.DateTimeFormat, textConnector?.DateTimeColumnNumber, "?", file.Name);
                 return;
             }
 
             var endDateTimeUtc = this.ConvertTimeToUtc(dataInfo.LastDataSampleTime);
             if (!endDateTimeUtc.HasValue)
             {
-                this.context.ReportWarning(TextFileResources.InvalidDateTimeInFile, DateTimeHelper.ToStringIso8601Format(dataInfo.LastDataSampleTime), file.Name);
+                this.context.ReportWarning(TextFileResources.InvalidDateTimeInFile, DateTimeHelper.ToStringIso8601Format(dataInfo.LastDataSampleTime), textConnector?.DateTimeFormat, textConnector?.DateTimeColumnNumber, "?", file.Name);
                 return;
             }
 
