@@ -101,7 +101,8 @@ public interface IConfigurationVersionObjectValidationContext : IObjectValidatio
 }
 
 /// <summary>
-/// The platform's validation context: it collects the errors and warnings that it is given.
+/// The platform's validation context: it collects the errors and warnings that it is given (the platform would also
+/// show each property's message by that property).
 /// </summary>
 public sealed class ObjectValidationContext : IConfigurationVersionObjectValidationContext
 {
@@ -121,13 +122,10 @@ public sealed class ObjectValidationContext : IConfigurationVersionObjectValidat
     public void AddError(ObjectValidationError error) => Errors.Add(error);
 
     public void AddPropertyError<TProperty>(Expression<Func<TProperty>> property, string format, params object[] args) =>
-        AddError(new ObjectValidationError(ObjectValidationErrorType.PropertyError, FormatPropertyMessage(property, format, args)));
+        AddError(new ObjectValidationError(ObjectValidationErrorType.PropertyError, StringHelper.FormatCurrentCulture(format, args)));
 
     public void AddPropertyWarning<TProperty>(Expression<Func<TProperty>> property, string format, params object[] args) =>
-        Warnings.Add(FormatPropertyMessage(property, format, args));
-
-    private static string FormatPropertyMessage(LambdaExpression property, string format, object[] args) =>
-        AttributeHelper.GetDisplayName(AttributeHelper.GetMember(property)) + ": " + StringHelper.FormatCurrentCulture(format, args);
+        Warnings.Add(StringHelper.FormatCurrentCulture(format, args));
 }
 
 public static class ObjectValidationContextExtensions
