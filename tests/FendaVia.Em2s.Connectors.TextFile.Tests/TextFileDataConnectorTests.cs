@@ -183,7 +183,7 @@ public sealed class TextFileDataConnectorTests : IDisposable
         Assert.Collection(
             context.Warnings,
             w => Assert.StartsWith("Invalid value on line 2 for the time series 'Series' in column number 2 of file 'plant.", w),
-            w => Assert.StartsWith("Invalid date time '32/03/2024 10:20' on line number 3", w),
+            w => Assert.Matches(@"^Invalid date time '32/03/2024 10:20' on line number 3 .* of file 'plant\.", w),
             w => Assert.StartsWith("Missing value for time series 'Series' on line number 4 in column number 2", w));
     }
 
