@@ -74,8 +74,6 @@ public sealed class ObjectValidationError
     public ObjectValidationErrorType Type { get; }
 
     public string Message { get; }
-
-    public override string ToString() => Message;
 }
 
 /// <summary>

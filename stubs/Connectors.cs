@@ -105,7 +105,6 @@ public sealed class DataConnectorAcquiredDataSamples<T> : DataConnectorAcquiredD
 
     public DataConnectorAcquiredDataSamples(TimeSeriesBase<T> timeSeries, IEnumerable<DataConnectorAcquiredDataSample<T>> samples)
     {
-        ValidationHelper.IsNotNull(timeSeries, nameof(timeSeries));
         this.timeSeries = timeSeries;
         this.samples = samples.ToArray();
     }

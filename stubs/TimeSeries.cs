@@ -8,7 +8,6 @@ namespace FendaVia.Em2s.TimeSeries;
 
 public interface ITimeSeriesBase
 {
-    string Name { get; }
 }
 
 /// <summary>
