@@ -100,11 +100,11 @@ internal static class Program
             stop.Cancel();
         };
 
+        var from = Time("--from") ?? DateTimeHelper.UtcMinValueInSeconds;
         using (connector)
         {
             do
             {
-                var from = Time("--from") ?? DateTimeHelper.UtcMinValueInSeconds;
                 var to = Time("--to") ?? DateTimeHelper.UtcNowInSeconds;
                 var context = new DataConnectorAcquisitionContext(sources.Select(source => new DataConnectorAcquisitionSource(source, from, to)), stop.Token);
                 foreach (var samples in connector.Acquire(context))
@@ -114,7 +114,7 @@ internal static class Program
                         Console.WriteLine(string.Join(
                             '\t',
                             ((TextFileDataConnectorSourceBase)samples.Source).DisplayName,
-                            sample.Time.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture),
+                            DateTimeHelper.ToStringIso8601Format(sample.Time),
                             sample.IsMissing ? "missing" : sample.Value.ToString(CultureInfo.InvariantCulture)));
                     }
                 }
