@@ -139,9 +139,9 @@ namespace FendaVia.Em2s.Connectors.TextFile {
                                     DataConnectorAcquiredDataSample<double> s;
 
                                     if (double.IsNaN(value.Value)) {
-                                        s = DataConnectorAcquiredDataSample<double>.CreateMissing(values.Time);
+                                        s = DataConnectorAcquiredDataSample<double>.CreateMissing(time);
                                     } else {
-                                        s = new DataConnectorAcquiredDataSample<double>(values.Time, value.Value);
+                                        s = new DataConnectorAcquiredDataSample<double>(time, value.Value);
                                     }
 
                                     timeSeriesDictionary[tss.Source].Add(s);
@@ -325,7 +325,7 @@ namespace FendaVia.Em2s.Connectors.TextFile {
 
                 int mnemonicIndex = connector.MnemonicColumnNumber;
                 index = connector.ValueColumnNumber;
-                if (fields.Length < index) {
+                if (fields.Length < Math.Max(index, mnemonicIndex)) {
                     Context.ReportWarning(
                         StringHelper.FormatCurrentCulture(TextFileResources.NoColumnSource, lineNumber, source.TimeSeries.Name, mnemonicIndex, FileName));
                     return null;

@@ -368,8 +368,8 @@ internal sealed class TextFileLineParser : IFileDataConnectorParser
                 }
 
                 DataConnectorAcquiredDataSample<double> sample = double.IsNaN(value.Value)
-                                                                     ? DataConnectorAcquiredDataSample<double>.CreateMissing(timeSourceValues.Time)
-                                                                     : new DataConnectorAcquiredDataSample<double>(timeSourceValues.Time, value.Value);
+                                                                     ? DataConnectorAcquiredDataSample<double>.CreateMissing(time)
+                                                                     : new DataConnectorAcquiredDataSample<double>(time, value.Value);
 
                 samples[channel.Source].Add(sample);
             }

@@ -55,13 +55,17 @@ public sealed class TextFileDataConnectorTests : IDisposable
     [Fact]
     public void AcquiresByMnemonicLeavingOutOtherMnemonicsAndBadLines()
     {
-        WriteInput("plant.csv", "01/03/2024 10:00;FLOW;1.5", "01/03/2024 10:00;LEVEL;20", "bad;FLOW;9", "01/03/2024 10:10;flow;2.5");
+        WriteInput("plant.csv", "01/03/2024 10:00;1.5;FLOW", "01/03/2024 10:00;20;LEVEL", "bad;9;FLOW", "01/03/2024 10:10;2.5;flow", "01/03/2024 10:20;3");
         var connector = NewMnemonicConnector();
+        (connector.MnemonicColumnNumber, connector.ValueColumnNumber) = (3, 2);
 
         var samples = Acquire(connector, NewMnemonicSource(connector, "FLOW"), out var context);
 
         Assert.Equal(new[] { "2024-03-01T10:00:00 1.5", "2024-03-01T10:10:00 2.5" }, samples);
-        Assert.Contains("Invalid date time 'bad' on line number 3", Assert.Single(context.Warnings));
+        Assert.Collection(
+            context.Warnings,
+            w => Assert.Contains("Invalid date time 'bad' on line number 3", w),
+            w => Assert.StartsWith("Missing value for time series 'FLOW' on line number 5", w));
     }
 
     [Fact]
@@ -69,10 +73,15 @@ public sealed class TextFileDataConnectorTests : IDisposable
     {
         WriteInput("march.csv", "01/03/2024 10:00;1");
         WriteInput("june.csv", "01/06/2024 10:00;2");
-        var connector = NewConnector<TextFileDataConnector>();
-        Assert.Equal(2, Acquire(connector, NewSource(connector, s => s.ColumnNumber = 2), out _).Length);
 
-        Assert.Empty(Directory.GetFiles(InputPath));
+        // Its backup name would be too long to move it: it stays, and the files moved before or after it are still acquired.
+        var unmovable = new string('x', 240) + ".csv";
+        WriteInput(unmovable, "01/09/2024 10:00;3");
+        var connector = NewConnector<TextFileDataConnector>();
+        Assert.Equal(2, Acquire(connector, NewSource(connector, s => s.ColumnNumber = 2), out var context).Length);
+
+        Assert.Single(context.Warnings);
+        Assert.Equal(unmovable, Path.GetFileName(Assert.Single(Directory.GetFiles(InputPath))));
         var backups = Directory.GetFiles(BackupPath).Select(Path.GetFileName).Order().ToArray();
         Assert.Collection(
             backups,
@@ -106,20 +115,17 @@ public sealed class TextFileDataConnectorTests : IDisposable
     }
 
     [Fact]
-    public void ComparesTheWindowWithTimesConvertedFromTheSystemTimeZone()
+    public void ConvertsTimesFromTheSystemTimeZone()
     {
-        WriteInput("plant.csv", "01/03/2024 10:00;1", "01/03/2024 11:00;2");
+        WriteInput("plant.csv", "01/03/2024 10:00;FLOW;1", "01/03/2024 11:00;FLOW;2");
+        var (from, to) = (new DateTime(2024, 3, 1, 9, 30, 0, DateTimeKind.Utc), new DateTime(2024, 3, 1, 10, 0, 0, DateTimeKind.Utc));
         var connector = NewConnector<TextFileDataConnector>();
         connector.SystemTimeZone = new SystemTimeZone(TimeZoneInfo.FindSystemTimeZoneById("Europe/Madrid"));
+        var mnemonic = NewMnemonicConnector();
+        mnemonic.SystemTimeZone = connector.SystemTimeZone;
 
-        var samples = Acquire(
-            connector,
-            NewSource(connector, s => s.ColumnNumber = 2),
-            out _,
-            new DateTime(2024, 3, 1, 9, 30, 0, DateTimeKind.Utc),
-            new DateTime(2024, 3, 1, 10, 0, 0, DateTimeKind.Utc));
-
-        Assert.Equal(new[] { "2024-03-01T11:00:00 2" }, samples);
+        Assert.Equal(new[] { "2024-03-01T10:00:00 2" }, Acquire(connector, NewSource(connector, s => s.ColumnNumber = 3), out _, from, to));
+        Assert.Equal(new[] { "2024-03-01T10:00:00 2" }, Acquire(mnemonic, NewMnemonicSource(mnemonic, "FLOW"), out _, from, to));
     }
 
     [Fact]
@@ -226,7 +232,7 @@ public sealed class TextFileDataConnectorTests : IDisposable
 
         var samples = Acquire(connector, NewSource(connector, s => s.ColumnNumber = 2), out var context);
 
-        Assert.Equal(new[] { "2024-03-31T04:00:00 4" }, samples);
+        Assert.Equal(new[] { "2024-03-31T02:00:00 4" }, samples);
         Assert.Contains(context.Warnings, w => w.StartsWith("No date time in the format 'dd/MM/yyyy HH:mm' was found in column number 1 of file 'nodate."));
         Assert.Contains(context.Warnings, w => w.StartsWith("Invalid time value found '2024-03-31T02:30:00'") && w.Contains("of file 'gap."));
     }

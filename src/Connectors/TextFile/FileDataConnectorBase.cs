@@ -159,15 +159,18 @@ namespace FendaVia.Em2s.Connectors.TextFile
 
             // Search for all new files and move them to the backup directory
             var newFiles = this.Provider.GetFiles(new FileCriteria(this.Pattern));
-            newFiles = this.BackupFiles(newFiles);
+            newFiles = this.BackupFiles(newFiles, context);
 
-            // Add all new files to the index
-            foreach (var file in newFiles)
+            // Add all new files to the index, which the purge of the previous acquisition may still be changing
+            lock (this.directoryIndex)
             {
-                this.directoryIndex.Add(file);
-            }
+                foreach (var file in newFiles)
+                {
+                    this.directoryIndex.Add(file);
+                }
 
-            return this.directoryIndex.GetFiles(start, end).OrderBy(f => f.LastWriteTimeUtc).ToArray();
+                return this.directoryIndex.GetFiles(start, end).OrderBy(f => f.LastWriteTimeUtc).ToArray();
+            }
         }
 
         /// <summary>
@@ -316,7 +319,7 @@ namespace FendaVia.Em2s.Connectors.TextFile
             }
         }
 
-        private FileInfo[] BackupFiles(FileInfo[] newFiles)
+        private FileInfo[] BackupFiles(FileInfo[] newFiles, IDataConnectorAcquisitionContext context)
         {
             IList<FileInfo> backupFiles = new List<FileInfo>(newFiles.Length);
             for (var i = 0; i < newFiles.Length; i++)
@@ -324,8 +327,17 @@ namespace FendaVia.Em2s.Connectors.TextFile
                 FileInfo destinationFile;
                 var destinationFileName = PathHelper.GetTimestampFileName(newFiles[i].Name, DateTime.UtcNow);
                 destinationFile = new FileInfo(Path.Combine(this.BackupPathInternal.FullName, destinationFileName));
-                if (!this.BackupFile(newFiles[i], destinationFile))
+                try
                 {
+                    if (!this.BackupFile(newFiles[i], destinationFile))
+                    {
+                        continue;
+                    }
+                }
+                catch (IOException e)
+                {
+                    // The file stays with the provider for a later acquisition, and the files already moved are still indexed.
+                    context.ReportWarning(e.Message);
                     continue;
                 }
 
