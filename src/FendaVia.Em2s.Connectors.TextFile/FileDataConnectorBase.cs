@@ -18,7 +18,7 @@ namespace FendaVia.Em2s.Connectors.TextFile
     /// <summary>
     /// Represents a base class for connectors which retrieves data from text files.
     /// </summary>
-    [DataContract(Name = "FileDataConnectorBase", Namespace = "http://schemas.fendavia.com/em2s/connectors/textfile/1.0.0")]
+    [DataContract(Name = "FileDataConnectorBase", Namespace = TextFileConstants.XmlNamespace)]
     [LocalizableDisplayName(typeof(TextFileResources), "FileDataConnectorBase")]
     public abstract class FileDataConnectorBase : DataConnector, IDisposable
     {

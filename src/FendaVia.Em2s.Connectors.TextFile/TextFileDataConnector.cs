@@ -15,7 +15,7 @@ namespace FendaVia.Em2s.Connectors.TextFile
     /// <summary>
     /// Represents a connector which retrieves data from text files where data has to be separated by lines.
     /// </summary>
-    [DataContract(Namespace = "http://schemas.fendavia.com/em2s/connectors/textfile/1.0.0")]
+    [DataContract(Namespace = TextFileConstants.XmlNamespace)]
     [LocalizableDisplayName(typeof(TextFileUIResources), "TextFileDataConnector")]
     public class TextFileDataConnector : FileDataConnectorBase
     {

@@ -9,7 +9,7 @@ namespace FendaVia.Em2s.Connectors.TextFile
     /// <summary>
     /// Describes the source of data for TextFileDataConnectors.
     /// </summary>
-    [DataContract(Namespace = "http://schemas.fendavia.com/em2s/connectors/textfile/1.0.0")]
+    [DataContract(Namespace = TextFileConstants.XmlNamespace)]
     [LocalizableDisplayName(typeof(TextFileUIResources), "TextFileDataConnectorSourceBase")]
     public abstract class TextFileDataConnectorSourceBase : TimeSeriesDataConnectorSource<double>
     {

@@ -7,7 +7,7 @@ namespace FendaVia.Em2s.Connectors.TextFile;
 /// <summary>
 /// Extracts data from text files.
 /// </summary>
-[DataContract(Namespace = "http://schemas.fendavia.com/em2s/connectors/textfile/1.0.0")]
+[DataContract(Namespace = TextFileConstants.XmlNamespace)]
 [LocalizableDisplayName(typeof(TextFileUIResources), nameof(TextFileUIResources.TextFileDataConnectorWithMnemonic))]
 public class TextFileDataConnectorWithMnemonic : TextFileDataConnector
 {
