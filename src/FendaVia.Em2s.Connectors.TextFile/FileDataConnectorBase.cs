@@ -304,8 +304,8 @@ namespace FendaVia.Em2s.Connectors.TextFile
         /// <summary>
         /// Releases the unmanaged resources used by this instance and optionally releases the managed resources.
         /// </summary>
-        /// <param name="disposed"><b>True</b> to release both managed and unmanaged resources; otherwise, <b>false</b> to release only unmanaged resources.</param>
-        protected virtual void Dispose(bool disposed)
+        /// <param name="disposing"><b>True</b> to release both managed and unmanaged resources; otherwise, <b>false</b> to release only unmanaged resources.</param>
+        protected virtual void Dispose(bool disposing)
         {
             if (!this.isDisposed)
             {

@@ -188,8 +188,8 @@ internal sealed class TextFileLineParser : IFileDataConnectorParser
         using (StreamReader textReader = new StreamReader(stream))
         {
             // Exclude the lines to skip
-            int lineNumber = connector.StartLine - 1;
-            if (textReader.ReadLines(lineNumber).Length < lineNumber)
+            int skipLines = connector.StartLine - 1;
+            if (textReader.ReadLines(skipLines).Length < skipLines)
             {
                 return null;
             }

@@ -39,17 +39,17 @@ namespace FendaVia.Em2s.Connectors.TextFile {
                         return null;
                     }
 
-                    string line1 = sr.ReadLine();
-                    int line1Number = skipLines + 1;
+                    string line = sr.ReadLine();
+                    int lineNumber = skipLines + 1;
                     DateTime? minTime = null;
-                    while (line1 != null) {
-                        minTime = GetTime(line1);
+                    while (line != null) {
+                        minTime = GetTime(line);
                         if (minTime != null) {
                             break;
                         }
 
-                        line1 = sr.ReadLine();
-                        line1Number++;
+                        line = sr.ReadLine();
+                        lineNumber++;
                     }
 
                     if (minTime == null) {
@@ -61,18 +61,18 @@ namespace FendaVia.Em2s.Connectors.TextFile {
                     DateTime fileDateTimeMin = minTime.Value;
                     DateTime fileDateTimeMax = minTime.Value;
 
-                    line1 = sr.ReadLine();
-                    line1Number++;
+                    line = sr.ReadLine();
+                    lineNumber++;
 
-                    while (line1 != null) {
-                        var dt = GetTime(line1);
+                    while (line != null) {
+                        var dt = GetTime(line);
                         if (dt != null) {
                             fileDateTimeMin = ComparisonHelper.Min(fileDateTimeMin, dt.Value);
                             fileDateTimeMax = ComparisonHelper.Max(fileDateTimeMax, dt.Value);
                         }
 
-                        line1 = sr.ReadLine();
-                        line1Number++;
+                        line = sr.ReadLine();
+                        lineNumber++;
                     }
 
                     return new FileDataInfo(fileDateTimeMin, fileDateTimeMax);
