@@ -246,8 +246,7 @@ namespace FendaVia.Em2s.Connectors.TextFile
                 var dataPoints = dataSamples[source.Key].Values.OrderBy(dataSample => dataSample.Time);
                 if (dataPoints.Any())
                 {
-                    DataConnectorAcquiredDataSamples acquiredDataSamples = this.CreateAcquiredDataSamples(source.Key.TimeSeries, dataPoints.ToArray());
-                    result.Add(acquiredDataSamples);
+                    result.Add(this.CreateAcquiredDataSamples(source.Key.TimeSeries, dataPoints.ToArray()));
                 }
             }
 
@@ -324,9 +323,8 @@ namespace FendaVia.Em2s.Connectors.TextFile
             IList<FileInfo> backupFiles = new List<FileInfo>(newFiles.Length);
             for (var i = 0; i < newFiles.Length; i++)
             {
-                FileInfo destinationFile;
                 var destinationFileName = PathHelper.GetTimestampFileName(newFiles[i].Name, DateTime.UtcNow);
-                destinationFile = new FileInfo(Path.Combine(this.BackupPathInternal.FullName, destinationFileName));
+                var destinationFile = new FileInfo(Path.Combine(this.BackupPathInternal.FullName, destinationFileName));
                 try
                 {
                     if (!this.BackupFile(newFiles[i], destinationFile))

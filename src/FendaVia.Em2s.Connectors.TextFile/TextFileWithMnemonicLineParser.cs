@@ -34,13 +34,11 @@ namespace FendaVia.Em2s.Connectors.TextFile {
                 using (var sr = new StreamReader(fileStream)) {
                     int skipLines = connector.StartLine - 1;
 
-                    var allLines = sr.ReadLines(skipLines);
-                    if (allLines.Length < skipLines) {
+                    if (sr.ReadLines(skipLines).Length < skipLines) {
                         return null;
                     }
 
                     string line = sr.ReadLine();
-                    int lineNumber = skipLines + 1;
                     DateTime? minTime = null;
                     while (line != null) {
                         minTime = GetTime(line);
@@ -49,7 +47,6 @@ namespace FendaVia.Em2s.Connectors.TextFile {
                         }
 
                         line = sr.ReadLine();
-                        lineNumber++;
                     }
 
                     if (minTime == null) {
@@ -62,7 +59,6 @@ namespace FendaVia.Em2s.Connectors.TextFile {
                     DateTime fileDateTimeMax = minTime.Value;
 
                     line = sr.ReadLine();
-                    lineNumber++;
 
                     while (line != null) {
                         var dt = GetTime(line);
@@ -72,7 +68,6 @@ namespace FendaVia.Em2s.Connectors.TextFile {
                         }
 
                         line = sr.ReadLine();
-                        lineNumber++;
                     }
 
                     return new FileDataInfo(fileDateTimeMin, fileDateTimeMax);
